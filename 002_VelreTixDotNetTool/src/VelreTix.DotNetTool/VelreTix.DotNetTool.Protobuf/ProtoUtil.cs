@@ -1,0 +1,25 @@
+using System;
+using VelreTix.Extensions.CliWrap;
+
+namespace VelreTix.DotNetTool.Protobuf
+{
+    public static class ProtoUtil
+    {
+        public static void Uglifyjs(string jsFile, string minFile)
+        {
+            CliUtil.InstallNpmPackage("uglifyjs", "uglify-js");
+            var cmdStr = $"uglifyjs \"{jsFile}\" -o \"{minFile}\"";
+            string result;
+            CliUtil.ExecuteWinCmd(cmdStr, out result);
+            Console.WriteLine($"生成.min.js成功：{minFile}");
+        }
+        public static void InstallTsc()
+        {
+            CliUtil.InstallNpmPackage("tsc", "typescript");
+        }
+        public static void InstallProtobufjs()
+        {
+            CliUtil.InstallNpmPackage("pbjs", "protobufjs");
+        }
+    }
+}
