@@ -51,11 +51,11 @@ namespace VelreTix.DotNetTool.Client {
         }
 
         static void RunParse(object opt) {
-            if(opt is DebugOptions) {
+            if(opt is DebugOptions debugOpt) {
                 var projPath = Directory.GetParent(AppContext.BaseDirectory).Parent.Parent.Parent.FullName;
                 var resDir = Path.Combine(projPath, "resource");
 
-                Main(RepareArgs(@"apitots -u http://203.0.113.10:8002/swagger/v1/swagger.json -o 1.ts -n api -b WebApiBase"));
+                Main(RepareArgs($"apitots -u {debugOpt.SwaggerUrl} -o 1.ts -n api -b WebApiBase"));
             }
             else if(opt is TaskOptions tOpt) {
                 if(!string.IsNullOrEmpty(tOpt.Command) && _tasks != null && _tasks.Commands.ContainsKey(tOpt.Command)) {

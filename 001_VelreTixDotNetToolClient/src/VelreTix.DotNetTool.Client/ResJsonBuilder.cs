@@ -29,7 +29,7 @@ namespace VelreTix.DotNetTool.Client {
                 var info = new ResourceItem {
                     Name = Path.GetFileName(f).Replace('.', '_'),
                     Type = type.ToString(),
-                    Url = f.Replace(ResDir, "").TrimStart('\\').Replace('\\', '/'),
+                    Url = f.Replace(ResDir, "").TrimStart('\\', '/').Replace('\\', '/'),
                 };
                 if(info.Type == "json") {
                     var sheet = JsonSerializer.Deserialize<ResSheetContent>(File.ReadAllText(f), ResSheetContent.JsonOptions);
