@@ -36,13 +36,13 @@ namespace VelreTix.DotNetTool.Protobuf
             File.WriteAllText(TSFile, result);
 
             // compile ts
+            var cmdStr = $"tsc \"{TSFile}\" -d --outDir \"{_outputPath}\"";
+            string tscResult;
+            CliUtil.ExecuteWinCmd(cmdStr, out tscResult);
             foreach (var file in new DirectoryInfo(_outputPath).EnumerateFiles("_fake_socket.*"))
             {
                 file.Delete();
             }
-            var cmdStr = $"tsc \"{TSFile}\" -d --outDir \"{_outputPath}\"";
-            string tscResult;
-            CliUtil.ExecuteWinCmd(cmdStr, out tscResult);
 
             Console.WriteLine($"生成js+d.ts成功：{_outputPath}");
 
