@@ -33,24 +33,14 @@ namespace VelreTix.DotNetTool.Protobuf.PClassToClientVerb
                     : $"$protos.{_packageName}.{cmd.RequestName}";
                 var rsp = $"$protos.{_packageName}.{cmd.ResponseName}";
                 sb.AppendLine("    /**");
-                AppendDescription(sb, cmd.CommandDescription);
-                AppendDescription(sb, $"request: {req} {cmd.RequestDescription}");
-                AppendDescription(sb, $"response: {rsp} {cmd.ResponseDescription}");
+                ProtoT.AppendDescription(sb, "     * ", cmd.CommandDescription);
+                ProtoT.AppendDescription(sb, "     * ", $"request: {req} {cmd.RequestDescription}");
+                ProtoT.AppendDescription(sb, "     * ", $"response: {rsp} {cmd.ResponseDescription}");
                 sb.AppendLine("     */");
                 sb.AppendLine($"    export const {cmd.CommandVarName} = new slf.Command<{req}, {rsp}>({cmd.CommandId}, \"{cmd.CommandName}\", {req}, {rsp});");
             }
             sb.AppendLine("}");
             return sb.ToString();
-        }
-
-        private static void AppendDescription(StringBuilder sb, string description)
-        {
-            if (string.IsNullOrEmpty(description))
-                return;
-            foreach (var line in description.Split('\n'))
-            {
-                sb.AppendLine($"     * {line.Trim()}");
-            }
         }
     }
 }

@@ -28,11 +28,11 @@ namespace VelreTix.DotNetTool.Protobuf.PClassToClientVerb
             foreach (var msg in _data.Messages.Values)
             {
                 sb.AppendLine();
-                AppendDescription(sb, "", msg.Description);
+                AppendDescription(sb, "// ", msg.Description);
                 sb.AppendLine($"{(msg.IsEnum ? "enum" : "message")} {msg.Name} {{");
                 foreach (var field in msg.Fields)
                 {
-                    AppendDescription(sb, "    ", field.Description);
+                    AppendDescription(sb, "    // ", field.Description);
                     sb.AppendLine(msg.IsEnum
                         ? $"    {field.Name} = {field.Tag};"
                         : $"    {field.TypeString} {field.Name} = {field.Tag};");
@@ -42,13 +42,14 @@ namespace VelreTix.DotNetTool.Protobuf.PClassToClientVerb
             return sb.ToString();
         }
 
-        private static void AppendDescription(StringBuilder sb, string indent, string description)
+        // 每行描述前加上prefix
+        internal static void AppendDescription(StringBuilder sb, string prefix, string description)
         {
             if (string.IsNullOrEmpty(description))
                 return;
             foreach (var line in description.Split('\n'))
             {
-                sb.AppendLine($"{indent}// {line.Trim()}");
+                sb.AppendLine(prefix + line.Trim());
             }
         }
     }
