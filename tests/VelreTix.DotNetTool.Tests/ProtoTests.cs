@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Runtime.Serialization;
+using System.Threading.Tasks;
 using VelreTix.DotNetTool.Protobuf;
 using Xunit;
 using static VelreTix.DotNetTool.Tests.ToolRunner;
@@ -113,11 +114,28 @@ namespace VelreTix.DotNetTool.Tests {
         [DataContract] public class Box<T> { [DataMember(Order = 1)] public T Item { get; set; } }
         [DataContract] public class HasBox { [DataMember(Order = 1)] public Box<int> Box { get; set; } }
 
-        string BuildError(Type type) {
+        [DataContract] public class TreeNode { [DataMember(Order = 1)] public List<TreeNode> Children { get; set; } [DataMember(Order = 2)] public Leaf Leaf { get; set; } }
+        [DataContract] public class Leaf { [DataMember(Order = 1)] public TreeNode Parent { get; set; } }
+
+        ProtoBuilder NewBuilder(Type type, string protoFile) {
             var msg = new MessageData { Name = type.Name, DotNetType = type, UseProtoResponse = true };
-            var builder = new ProtoBuilder(Path.Combine(NewTempDir(), "t.proto"), "t", new AssemblyHelper(_host.BuildPath), null,
+            return new ProtoBuilder(protoFile, "t", new AssemblyHelper(_host.BuildPath), null,
                 new List<Assembly> { type.Assembly }, new List<MessageData> { msg });
+        }
+
+        string BuildError(Type type) {
+            var builder = NewBuilder(type, Path.Combine(NewTempDir(), "t.proto"));
             return Assert.Throws<Exception>(() => builder.Build()).Message;
+        }
+
+        [Fact]
+        public void ProtoBuilder_BuildsSelfAndMutuallyReferencingClasses() {
+            var file = Path.Combine(NewTempDir(), "t.proto");
+            var build = Task.Run(NewBuilder(typeof(TreeNode), file).Build);
+            Assert.True(build.Wait(TimeSpan.FromSeconds(30)), "引用自身的proto类构建没有结束");
+            var proto = File.ReadAllText(file);
+            Assert.Contains("message TreeNode {\n    repeated TreeNode Children = 1;\n    Leaf Leaf = 2;\n}", proto);
+            Assert.Contains("message Leaf {\n    TreeNode Parent = 1;\n}", proto);
         }
 
         [Fact]

@@ -343,7 +343,9 @@ namespace VelreTix.DotNetTool.Protobuf {
                     throw new Exception("proto类型必须使用ProtoContractAttribute或DataContractAttribute定义。" + type.FullName);
 
             }
-            _planMsgs.Add(CreateMessageData(type));
+            // 已生成、正在生成或已计划的类型不再重复加入
+            if (!_okMsgs.Values.Concat(_doMsgs).Concat(_planMsgs).Any(m => m.DotNetType == type))
+                _planMsgs.Add(CreateMessageData(type));
         }
         private MessageData CreateMessageData(Type type) {
             var md = new MessageData {
