@@ -117,6 +117,8 @@ namespace VelreTix.DotNetTool.Tests {
         [Fact]
         public void ToXls_CreatesSheets_ThenNotesChanges() {
             var dir = MakeProject();
+            WriteFile(Path.Combine(dir, ZhDir, "data/levels.json"), "[1,2]");
+            WriteFile(Path.Combine(dir, ZhDir, "data/none.json"), "null");
             var (code, output) = Run(ClientTool, dir, "toxls", "-d", ZhDir, "-o", Xls);
             Assert.Equal(0, code);
             Assert.Contains("创建新的xls文件", output);
@@ -125,6 +127,7 @@ namespace VelreTix.DotNetTool.Tests {
             Assert.Contains("bg|||bg_png|bg.png|新增资源|", images);
             Assert.Contains("btn|||btn_png|ui/btn.png|新增资源|", images);
             Assert.Equal(new[] { "atlas|||atlas_json|ui/atlas.json|新增资源|" }, Rows(dir, "sheet"));
+            Assert.Equal(new[] { "levels|||levels_json|data/levels.json|新增资源|", "none|||none_json|data/none.json|新增资源|" }, Rows(dir, "json").OrderBy(r => r));
 
             var zh = Path.Combine(dir, ZhDir);
             File.Delete(Path.Combine(zh, "bg.png"));

@@ -32,8 +32,10 @@ namespace VelreTix.DotNetTool.Client {
                     Url = f.Replace(ResDir, "").TrimStart('\\', '/').Replace('\\', '/'),
                 };
                 if(info.Type == "json") {
-                    var sheet = JsonSerializer.Deserialize<ResSheetContent>(File.ReadAllText(f), ResSheetContent.JsonOptions);
-                    if(sheet.Frames != null) {
+                    // 根不是对象(数组、null等)的json不是图集
+                    using var json = JsonDocument.Parse(File.ReadAllText(f));
+                    var sheet = json.RootElement.ValueKind == JsonValueKind.Object ? json.Deserialize<ResSheetContent>(ResSheetContent.JsonOptions) : null;
+                    if(sheet?.Frames != null) {
                         info.Subkeys = string.Join(",", sheet.Frames.Keys);
                         info.Type = "sheet";
                     }
