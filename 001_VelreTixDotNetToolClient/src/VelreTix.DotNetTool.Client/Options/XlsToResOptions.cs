@@ -1,11 +1,4 @@
 using CommandLine;
-using System.Runtime.CompilerServices;
-using System.Text.Json.Serialization;
-using VelreTix.Reflection;
-using VelreTix.IO;
-using OfficeOpenXml;
-using OfficeOpenXml.DataValidation;
-using VelreTix.Extensions.EPPlus;
 
 namespace VelreTix.DotNetTool.Client {
     [Verb("xlstores", false, HelpText = "根据xls生成资源json和ts")]

@@ -1,0 +1,10 @@
+namespace VelreTix.DotNetTool.Client.XlsToTsVerb {
+	public enum XlsToTsMode
+	{
+		Unknow,
+		Map,
+		Property,
+		LanguageMap,
+		LanguageProperty
+	}
+}
