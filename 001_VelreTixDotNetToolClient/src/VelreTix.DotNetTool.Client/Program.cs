@@ -3,8 +3,6 @@ using CommandLine;
 using System;
 using System.IO;
 using System.Reflection;
-using System.Runtime.CompilerServices;
-using System.Text.Json.Serialization;
 using VelreTix.Reflection;
 using VelreTix.IO;
 using System.Collections.Generic;

@@ -1,9 +1,6 @@
-using CommandLine;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.CompilerServices;
-using System.Text.Json.Serialization;
 using VelreTix.Reflection;
 using VelreTix.IO;
 using System.Linq;
