@@ -130,7 +130,7 @@ namespace VelreTix.DotNetTool.Client {
         static bool ShowHelp(string[] args) {
             var flag = (args.Length == 0);
             if(flag) {
-                string version = Assembly.GetEntryAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion.ToString();
+                string version = Assembly.GetEntryAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion;
                 Console.WriteLine("tinyclient v" + version);
                 Console.WriteLine("-------------");
                 Console.WriteLine("\nUsage:");

@@ -37,8 +37,7 @@ namespace VelreTix.DotNetTool.Protobuf
 
             // compile ts
             var cmdStr = $"tsc \"{TSFile}\" -d --outDir \"{_outputPath}\"";
-            string tscResult;
-            CliUtil.ExecuteWinCmd(cmdStr, out tscResult);
+            CliUtil.ExecuteWinCmd(cmdStr, out _);
             foreach (var file in new DirectoryInfo(_outputPath).EnumerateFiles("_fake_socket.*"))
             {
                 file.Delete();

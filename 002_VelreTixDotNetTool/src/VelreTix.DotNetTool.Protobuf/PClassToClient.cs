@@ -46,7 +46,7 @@ namespace VelreTix.DotNetTool.Protobuf
             _asmHelper = new AssemblyHelper(_options.BuildPath);
 
             // add comments
-            List<string> xmlFiles = _options.Assemblies.Select(asm => Path.Combine(_options.BuildPath, Path.GetFileNameWithoutExtension(asm) + ".xml")).ToList().Where(file => File.Exists(file)).ToList();
+            List<string> xmlFiles = _options.Assemblies.Select(asm => Path.Combine(_options.BuildPath, Path.GetFileNameWithoutExtension(asm) + ".xml")).Where(file => File.Exists(file)).ToList();
             _xmlParser = new XmlDocumentParser(xmlFiles);
 
             // parse assembly

@@ -57,7 +57,7 @@ namespace VelreTix.DotNetTool.Protobuf {
         static bool ShowHelp(string[] args) {
             var show = args.Length == 0;
             if (show) {
-                var v = Assembly.GetEntryAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion.ToString();
+                var v = Assembly.GetEntryAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>().InformationalVersion;
                 Console.WriteLine("tinyproto v" + v);
                 Console.WriteLine("-------------");
 

@@ -26,13 +26,12 @@ namespace VelreTix.DotNetTool.Protobuf {
 
             JsFile = Path.Combine(_outputPath, name + "-bundles.js");
             var build =  $"pbjs -t static-module -w commonjs -o \"{JsFile}\" \"{copyFile}\"";
-            string output;
-            CliUtil.ExecuteWinCmd(build, out output);
+            CliUtil.ExecuteWinCmd(build, out _);
             Console.WriteLine("生成js成功：" + JsFile);
             
             TsFile = Path.Combine(_outputPath, name + "-bundles.d.ts");
             var b = $"pbts -o \"{TsFile}\" \"{JsFile}\"";
-            CliUtil.ExecuteWinCmd(b, out output);
+            CliUtil.ExecuteWinCmd(b, out _);
             Console.WriteLine("生成ts成功：" + TsFile);
         }
     }

@@ -9,8 +9,7 @@ namespace VelreTix.DotNetTool.Protobuf
         {
             CliUtil.InstallNpmPackage("uglifyjs", "uglify-js");
             var cmdStr = $"uglifyjs \"{jsFile}\" -o \"{minFile}\"";
-            string result;
-            CliUtil.ExecuteWinCmd(cmdStr, out result);
+            CliUtil.ExecuteWinCmd(cmdStr, out _);
             Console.WriteLine($"生成.min.js成功：{minFile}");
         }
         public static void InstallTsc()
