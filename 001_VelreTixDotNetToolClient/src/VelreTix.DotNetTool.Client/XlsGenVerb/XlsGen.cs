@@ -131,20 +131,20 @@ namespace VelreTix.DotNetTool.Client.XlsGenVerb
                 newXlsResItmes.Add(xlsItem);
             }
             //添加res.json中新资源为空的url
-            var firstParentSheetRowIndex = xlsResItems.LastOrDefault()?.RowIndex + 1 ?? 7;
+            var nextRowIndex = xlsResItems.LastOrDefault()?.RowIndex + 1 ?? 7;
             foreach (var nitem in items)
             {
                 if (!xlsNameToItems.ContainsKey(nitem.Name))
                 {
                     newXlsResItmes.Add(new XlsResItem
                     {
-                        RowIndex = firstParentSheetRowIndex,
+                        RowIndex = nextRowIndex,
                         Id = nitem.Name.Substring(0, nitem.Name.LastIndexOf('_')),
                         Name = nitem.Name,
                         Url = nitem.Url,
                         Note = "新增资源|"
                     });
-                    firstParentSheetRowIndex++;
+                    nextRowIndex++;
                 }
                 //map name
                 if (xlsNameToItems.ContainsKey(nitem.Name) && _options.MapName)
