@@ -98,8 +98,9 @@ namespace VelreTix.DotNetTool.Tests {
         }
 
         [Fact]
-        public void PToProto_RejectsMissingAssembliesAndProtobufPackageName() {
+        public void PToProto_RejectsBadArguments() {
             var dir = NewTempDir();
+            Assert.Equal(1, Run(ProtoTool, dir, "p-to-proto", "--bogus").Code);
             var (code, output) = Run(ProtoTool, dir, "p-to-proto", "--project-file=a.csproj", "--proto-path=out", "--package-name=demo");
             Assert.Equal(1, code);
             Assert.Contains("生成proto时参数Assemblies不能为空", output);
@@ -136,6 +137,20 @@ namespace VelreTix.DotNetTool.Tests {
             var proto = File.ReadAllText(file);
             Assert.Contains("message TreeNode {\n    repeated TreeNode Children = 1;\n    Leaf Leaf = 2;\n}", proto);
             Assert.Contains("message Leaf {\n    TreeNode Parent = 1;\n}", proto);
+        }
+
+        [Fact]
+        public void ProtoBuilder_WritesBareFileNameInCurrentDirectory() {
+            var dir = NewTempDir();
+            var oldDir = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(dir);
+            try {
+                NewBuilder(typeof(Leaf), "t.proto").Build();
+            }
+            finally {
+                Directory.SetCurrentDirectory(oldDir);
+            }
+            Assert.Contains("message Leaf {", File.ReadAllText(Path.Combine(dir, "t.proto")));
         }
 
         [Fact]

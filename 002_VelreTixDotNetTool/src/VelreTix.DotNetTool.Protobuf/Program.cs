@@ -25,10 +25,11 @@ namespace VelreTix.DotNetTool.Protobuf {
 
                 // 获取所有支持的Verb
                 var verbTypes = Assembly.GetExecutingAssembly().GetTypes().Where(t => t.GetCustomAttribute<VerbAttribute>() != null).ToArray();
+                var exitCode = 0;
                 Parser.Default.ParseArguments(args, verbTypes)
                     .WithParsed(RunParse)
-                    .WithNotParsed(errs => { Console.WriteLine("没有执行ProtoGen解析"); return; });
-                return 0;
+                    .WithNotParsed(errs => { Console.WriteLine("没有执行ProtoGen解析"); exitCode = errs.IsHelp() || errs.IsVersion() ? 0 : 1; });
+                return exitCode;
             } catch (Exception ex) {
                 Console.WriteLine(ex.ToString());
                 return 1;

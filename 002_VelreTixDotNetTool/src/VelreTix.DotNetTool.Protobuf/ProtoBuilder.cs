@@ -52,8 +52,8 @@ namespace VelreTix.DotNetTool.Protobuf {
                 PackageName = _packageName,
                 Messages = _okMsgs
             }).TransformText();
-            if (!Directory.Exists(Path.GetDirectoryName(_protoFile)))
-                Directory.CreateDirectory(Path.GetDirectoryName(_protoFile));
+            if (!Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(_protoFile))))
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_protoFile)));
             File.WriteAllText(_protoFile, text);
         }
 
