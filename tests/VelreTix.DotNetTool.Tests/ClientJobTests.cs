@@ -83,6 +83,7 @@ namespace VelreTix.DotNetTool.Tests {
             Environment.SetEnvironmentVariable("HOME", home);
             Environment.SetEnvironmentVariable("DOTNET_CLI_HOME", home);
             try {
+                Assert.Equal(1, Run(ClientTool, dir, "install", "-s", home).Code);
                 var (code, output) = Run(ClientTool, dir, "install", "-s", pack);
                 Assert.Equal(0, code);
                 Assert.Contains("was successfully installed", output);
@@ -104,6 +105,10 @@ namespace VelreTix.DotNetTool.Tests {
         public void Task_RunsArgsOfNamedTask() {
             var dir = MakeProject();
             Run(ClientTool, dir, "init");
+            Assert.Equal(1, Run(ClientTool, dir, "task", "-c", "res").Code);
+            Assert.Equal(1, Run(ClientTool, dir, "res").Code);
+            var config = Path.Combine(dir, "tinyclient.json");
+            File.WriteAllText(config, File.ReadAllText(config).Replace("-d resource", "-d  resource"));
             Run(ClientTool, dir, "task", "-c", "xls");
             Assert.True(File.Exists(Path.Combine(dir, Xls)));
 
@@ -111,7 +116,9 @@ namespace VelreTix.DotNetTool.Tests {
             Run(ClientTool, dir, "xls");
             Assert.True(File.Exists(Path.Combine(dir, Xls)));
 
-            Assert.Contains("没有可用的Task命令: command: nope", Run(ClientTool, dir, "task", "-c", "nope").Output);
+            var (code, output) = Run(ClientTool, dir, "task", "-c", "nope");
+            Assert.Equal(1, code);
+            Assert.Contains("没有可用的Task命令: command: nope", output);
         }
 
         [Fact]
@@ -239,7 +246,9 @@ namespace VelreTix.DotNetTool.Tests {
 
         [Fact]
         public void UnknownVerb_PrintsError() {
-            Assert.Contains("Error: 命令号参数没有可执行的解析！", Run(ClientTool, NewTempDir(), "nosuchverb").Output);
+            var (code, output) = Run(ClientTool, NewTempDir(), "nosuchverb");
+            Assert.Equal(1, code);
+            Assert.Contains("Error: 命令号参数没有可执行的解析！", output);
         }
     }
 }

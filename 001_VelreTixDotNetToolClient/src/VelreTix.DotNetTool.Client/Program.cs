@@ -15,6 +15,7 @@ using VelreTix.DotNetTool.Client.XlsGenVerb;
 namespace VelreTix.DotNetTool.Client {
     class Program {
         static TasksConfig _tasks;
+        static int _exitCode;
         static int Main(string[] args) {
             if(ShowHelp(args)) {
                 return 0;
@@ -22,6 +23,7 @@ namespace VelreTix.DotNetTool.Client {
 
             try {
                 _tasks = ParseTasks();
+                _exitCode = 0;
 
                 var types = Assembly.GetExecutingAssembly().GetTypes()
                             .Where(t => t.GetCustomAttribute<VerbAttribute>() != null).ToArray();
@@ -33,14 +35,15 @@ namespace VelreTix.DotNetTool.Client {
                             var taskCmd = args[0];
                             if(!string.IsNullOrEmpty(taskCmd) && _tasks != null && _tasks.Commands.ContainsKey(taskCmd)) {
                                 isTask = true;
-                                Main(_tasks.Commands[taskCmd].Split(' '));
+                                _exitCode = Main(RepareArgs(_tasks.Commands[taskCmd]));
                             }
                         }
                         if(!isTask) {
                             Console.WriteLine($"Error: 命令号参数没有可执行的解析！");
+                            _exitCode = 1;
                         }
                     });
-                return 0;
+                return _exitCode;
             }
             catch(Exception ex) {
                 Console.WriteLine("ERROR: " + ex.ToString());
@@ -53,18 +56,19 @@ namespace VelreTix.DotNetTool.Client {
                 var projPath = Directory.GetParent(AppContext.BaseDirectory).Parent.Parent.Parent.FullName;
                 var resDir = Path.Combine(projPath, "resource");
 
-                Main(RepareArgs($"apitots -u {debugOpt.SwaggerUrl} -o 1.ts -n api -b WebApiBase"));
+                _exitCode = Main(RepareArgs($"apitots -u {debugOpt.SwaggerUrl} -o 1.ts -n api -b WebApiBase"));
             }
             else if(opt is TaskOptions tOpt) {
                 if(!string.IsNullOrEmpty(tOpt.Command) && _tasks != null && _tasks.Commands.ContainsKey(tOpt.Command)) {
-                    Main(_tasks.Commands[tOpt.Command].Split(' '));
+                    _exitCode = Main(RepareArgs(_tasks.Commands[tOpt.Command]));
                 }
                 else {
                     Console.WriteLine("没有可用的Task命令: command: " + tOpt.Command);
+                    _exitCode = 1;
                 }
             }
             else if(opt is InstallOptions installOpt) {
-                var res = CliUtil.Execute("dotnet", "tool install VelreTix.DotNetTool.Client -g" + " --add-source " + installOpt.Source, false);
+                var res = CliUtil.Execute("dotnet", "tool install VelreTix.DotNetTool.Client -g" + " --add-source " + installOpt.Source, true);
                 Console.WriteLine(res.StandardOutput);
             }
             else if(opt is UpdateOptions updOpt) {
