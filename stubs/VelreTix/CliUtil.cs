@@ -14,13 +14,14 @@ namespace VelreTix.Extensions.CliWrap {
                 .ExecuteBufferedAsync().GetAwaiter().GetResult();
         }
 
-        // 通过系统shell执行命令行：Windows为cmd /c，其他为/bin/sh -c
-        public static void ExecuteWinCmd(string commandLine, out string output) {
+        // 通过系统shell执行命令行：Windows为cmd /c，其他为/bin/sh -c；返回退出码
+        public static int ExecuteWinCmd(string commandLine, out string output) {
             var cmd = OperatingSystem.IsWindows()
                 ? Cli.Wrap("cmd").WithArguments("/c " + commandLine)
                 : Cli.Wrap("/bin/sh").WithArguments(new[] { "-c", commandLine });
             var res = cmd.WithValidation(CommandResultValidation.None).ExecuteBufferedAsync().GetAwaiter().GetResult();
             output = res.StandardOutput + res.StandardError;
+            return res.ExitCode;
         }
 
         // PATH中没有command时全局安装npm包

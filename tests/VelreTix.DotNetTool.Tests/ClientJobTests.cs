@@ -186,6 +186,25 @@ namespace VelreTix.DotNetTool.Tests {
             Assert.Contains("static readonly \"atlas\" = \"atlas_json\";", ts);
             Assert.Contains("RESC.Image = Image;", File.ReadAllText(Path.Combine(dir, "resource/Resources.js")));
             Assert.Contains("class Sound {", File.ReadAllText(Path.Combine(dir, "resource/Resources.d.ts")));
+
+            // 路径含空格、不含目录
+            Directory.CreateDirectory(Path.Combine(dir, "my res"));
+            Assert.Equal(0, Run(ClientTool, dir, "xlstots", "-i", Xls, "-o", "my res/Resources.ts", "-m", "RESC").Code);
+            Assert.True(File.Exists(Path.Combine(dir, "my res/Resources.js")));
+            Assert.Equal(0, Run(ClientTool, dir, "xlstots", "-i", Xls, "-o", "Resources.ts", "-m", "RESC").Code);
+            Assert.True(File.Exists(Path.Combine(dir, "Resources.js")));
+
+            // 找不到tsc时编译失败
+            var path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", "");
+            try {
+                (code, output) = Run(ClientTool, dir, "xlstots", "-i", Xls, "-o", "resource/Resources.ts", "-m", "RESC");
+            }
+            finally {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+            Assert.Equal(1, code);
+            Assert.Contains("编译ts失败", output);
         }
 
         [Fact]

@@ -24,8 +24,10 @@ namespace VelreTix.DotNetTool.Client.XlsToTsVerb {
             File.WriteAllText(_options.TsFile, content);
             Console.WriteLine("ts生成成功：" + _options.TsFile);
             // 编译
-            var dir = Path.GetDirectoryName(_options.TsFile);
-            CliUtil.ExecuteWinCmd("tsc " + _options.TsFile + " -d --outDir " + dir, out _);
+            var dir = Path.GetDirectoryName(Path.GetFullPath(_options.TsFile));
+            if(CliUtil.ExecuteWinCmd($"tsc \"{_options.TsFile}\" -d --outDir \"{dir}\"", out var output) != 0) {
+                throw new Exception("编译ts失败：" + output);
+            }
             Console.WriteLine("生成js+d.ts成功：" + dir);
 
 
