@@ -27,6 +27,7 @@ namespace VelreTix.DotNetTool.Tests {
             WriteFile(Path.Combine(zh, "ui/atlas.png"));
             WriteFile(Path.Combine(zh, "ui/atlas.json"), "{\"file\":\"atlas.png\",\"frames\":{\"a\":{\"x\":0},\"b\":{\"x\":8}}}");
             WriteFile(Path.Combine(zh, "click.mp3"));
+            WriteFile(Path.Combine(zh, "notes.txt"));
             WriteFile(Path.Combine(dir, "resource/language/en/bg.png"));
             WriteFile(Path.Combine(dir, "resource/language/en/click.mp3"));
             return dir;
@@ -164,7 +165,8 @@ namespace VelreTix.DotNetTool.Tests {
             var zhJson = File.ReadAllText(Path.Combine(dir, ZhDir, "lang.res.json"));
             Assert.DoesNotContain("null", zhJson);
             var zh = JsonSerializer.Deserialize<ResJsonContent>(zhJson, ResSheetContent.JsonOptions);
-            Assert.Equal(new[] { "atlas_json", "bg_png", "btn_png", "click_mp3" }, zh.Resources.Select(r => r.Name).OrderBy(n => n));
+            Assert.Equal(new[] { "atlas_json", "bg_png", "btn_png", "click_mp3", "notes_txt" }, zh.Resources.Select(r => r.Name).OrderBy(n => n));
+            Assert.Equal("text", zh.Resources.Single(r => r.Name == "notes_txt").Type);
             var atlas = zh.Resources.Single(r => r.Name == "atlas_json");
             Assert.Equal(("sheet", "ui/atlas.json", "a,b"), (atlas.Type, atlas.Url, atlas.Subkeys));
             Assert.Equal("main", Assert.Single(zh.Groups).Name);

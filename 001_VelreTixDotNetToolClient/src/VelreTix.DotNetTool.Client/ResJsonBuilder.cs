@@ -45,6 +45,7 @@ namespace VelreTix.DotNetTool.Client {
         ResourceType GetResourceType(string file) {
             var type = ResourceType.unknown;
             switch(Path.GetExtension(file).ToLower()) {
+                case ".txt":
                 case ".text":
                     type = ResourceType.text; break;
                 case ".json":
